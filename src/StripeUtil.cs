@@ -181,8 +181,8 @@ namespace DS_Defender_VPN
                                 { "subscriptionId", subscription.Id },
                                 { "customerId", subscription.CustomerId },
                                 { "startDate", subscription.StartDate.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) },
-                                { "currentPeriodStart", subscription.CurrentPeriodStart.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) },
-                                { "currentPeriodEnd", subscription.CurrentPeriodEnd.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) },
+                                { "currentPeriodStart", subscription.Items.Data[0].CurrentPeriodStart.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) },
+                                { "currentPeriodEnd", subscription.Items.Data[0].CurrentPeriodEnd.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) },
                                 { "test", !Live }
                             }
                         },
