@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Text;
@@ -82,7 +83,7 @@ namespace DS_Defender_VPN
                     ++length;
 
                 var when = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddTicks(time / 100).ToLocalTime();
-                lines.Add(when.ToString("yyyy-MM-dd HH:mm:ss.ffffff") + ": " + Encoding.UTF8.GetString(entry + 8, length));
+                lines.Add(when.ToString("yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture) + ": " + Encoding.UTF8.GetString(entry + 8, length));
             }
 
             cursor = next;

@@ -22,14 +22,14 @@ namespace DS_Defender_VPN
             {
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("Software", true);
                 RegistryKey ds = key.CreateSubKey("DSDefenderVPN");
-                RegistryKey subkey = key.CreateSubKey(Live ? "Live" : "Test");
+                RegistryKey subkey = ds.CreateSubKey(Live ? "Live" : "Test");
                 return (string)subkey.GetValue("StripeUid");
             }
             set
             {
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("Software", true);
                 RegistryKey ds = key.CreateSubKey("DSDefenderVPN");
-                RegistryKey subkey = key.CreateSubKey(Live ? "Live" : "Test");
+                RegistryKey subkey = ds.CreateSubKey(Live ? "Live" : "Test");
                 if (value == null)
                     subkey.DeleteValue("StripeUid");
                 else

@@ -20,7 +20,7 @@ namespace CefSharp
         public uint BackgroundColor { get; set; }
     }
 
-    public enum WindowOpenDisposition { Unknown, CurrentTab, SingletonTab, NewForegroundTab, NewBackgroundTab, NewPopup, NewWindow, SaveToDisk, OffTheRecord, IgnoreAction }
+    public enum WindowOpenDisposition { }
 
     public interface ILifeSpanHandler
     {
