@@ -18,8 +18,11 @@ namespace DS_Defender_VPN
         const int MaxLineLength = 512;
         const int HeaderBytes = 8;
         const int EntryBytes = 8 + MaxLineLength;
+        const int FileBytes = HeaderBytes + MaxEntries * EntryBytes;
 
         public const uint CursorAll = uint.MaxValue;
+
+        static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         readonly string tag;
         readonly MemoryMappedViewAccessor view;
@@ -29,9 +32,9 @@ namespace DS_Defender_VPN
         {
             this.tag = tag;
             var file = File.Open(filename, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
-            if (file.Length < HeaderBytes + MaxEntries * EntryBytes)
-                file.SetLength(HeaderBytes + MaxEntries * EntryBytes);
-            var mmap = MemoryMappedFile.CreateFromFile(file, null, HeaderBytes + MaxEntries * EntryBytes, MemoryMappedFileAccess.ReadWrite, HandleInheritability.None, false);
+            if (file.Length < FileBytes)
+                file.SetLength(FileBytes);
+            var mmap = MemoryMappedFile.CreateFromFile(file, null, FileBytes, MemoryMappedFileAccess.ReadWrite, HandleInheritability.None, false);
             view = mmap.CreateViewAccessor();
             byte* pointer = null;
             view.SafeMemoryMappedViewHandle.AcquirePointer(ref pointer);
@@ -39,7 +42,7 @@ namespace DS_Defender_VPN
 
             if (*(uint*)start != Magic)
             {
-                for (int i = 0; i < HeaderBytes + MaxEntries * EntryBytes; ++i)
+                for (int i = 0; i < FileBytes; ++i)
                     start[i] = 0;
                 *(uint*)start = Magic;
             }
@@ -60,7 +63,7 @@ namespace DS_Defender_VPN
             for (int i = 0; i < MaxLineLength; ++i)
                 entry[8 + i] = i < length ? bytes[i] : (byte)0;
 
-            *(long*)entry = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks * 100;
+            *(long*)entry = (DateTime.UtcNow - Epoch).Ticks * 100;
         }
 
         public List<string> FollowFromCursor(ref uint cursor)
@@ -82,7 +85,7 @@ namespace DS_Defender_VPN
                 while (length < MaxLineLength && entry[8 + length] != 0)
                     ++length;
 
-                var when = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddTicks(time / 100).ToLocalTime();
+                var when = Epoch.AddTicks(time / 100).ToLocalTime();
                 lines.Add(when.ToString("yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture) + ": " + Encoding.UTF8.GetString(entry + 8, length));
             }
 
