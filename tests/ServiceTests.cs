@@ -42,8 +42,7 @@ namespace DS_Defender_VPN
             var (code, output) = ServerFixture.Sc("query " + ServiceName);
             Assert.Equal(0, code);
             Assert.Contains($"binPath= \"{ServerFixture.Folder}/mono-sgen\" /service \"{config}\" start= demand depend= Nsi/TcpIp", output);
-            Assert.Contains("sidtype unrestricted", output);
-            Assert.Contains("start", output);
+            Assert.Contains("\nsidtype unrestricted\nstart\n", output);
 
             server.Send("{\"method\":\"disconnect\"}");
             WaitForStatus(0);
