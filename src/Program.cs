@@ -152,6 +152,9 @@ namespace DS_Defender_VPN
             if (!File.Exists(path) && !Path.HasExtension(path))
                 path += ".html";
 
+            if (!File.Exists(Directory.GetCurrentDirectory() + path))
+                return false;
+
             byte[] buffer;
             string mime;
 
@@ -181,31 +184,42 @@ namespace DS_Defender_VPN
             return Task.Run(() =>
             {
                 WebSocket.Start();
-                var tcpClient = WebSocket.AcceptTcpClient();
-                webSocketStream = tcpClient.GetStream();
+                cancellationTokenSource.Token.Register(WebSocket.Stop);
 
                 while (!cancellationTokenSource.Token.IsCancellationRequested)
                 {
-                    if (!webSocketStream.DataAvailable)
-                        continue;
+                    var tcpClient = WebSocket.AcceptTcpClient();
+                    webSocketStream = tcpClient.GetStream();
+                    var received = new List<byte>();
 
-                    byte[] bytes = new byte[tcpClient.Available];
-                    webSocketStream.Read(bytes, 0, tcpClient.Available);
-                    var s = Encoding.UTF8.GetString(bytes);
+                    while (!cancellationTokenSource.Token.IsCancellationRequested)
+                    {
+                        if (!webSocketStream.DataAvailable)
+                        {
+                            if (tcpClient.Client.Poll(0, SelectMode.SelectRead) && tcpClient.Available == 0)
+                                break;
+                            continue;
+                        }
 
-                    if (Regex.IsMatch(s, "^GET", RegexOptions.IgnoreCase))
-                    {
-                        Handshake(s, webSocketStream);
+                        byte[] bytes = new byte[tcpClient.Available];
+                        webSocketStream.Read(bytes, 0, bytes.Length);
+                        var s = Encoding.UTF8.GetString(bytes);
+
+                        if (Regex.IsMatch(s, "^GET", RegexOptions.IgnoreCase))
+                        {
+                            if (!Handshake(s, webSocketStream))
+                                break;
+                        }
+                        else
+                        {
+                            received.AddRange(bytes);
+                            for (JObject message; (message = Decode(received)) != null;)
+                                ProcessRequest(message);
+                        }
                     }
-                    else
-                    {
-                        var message = Decode(bytes);
-                        if (message != null)
-                            ProcessRequest(message);
-                    }
+
+                    tcpClient.Close();
                 }
-
-                tcpClient.Close();
             });
         }
 
@@ -448,8 +462,11 @@ namespace DS_Defender_VPN
                     break;
             }
         }
-        private static void Handshake(string data, NetworkStream stream)
+        private static bool Handshake(string data, NetworkStream stream)
         {
+            if (Regex.Match(data, "Origin: (.*)").Groups[1].Value.Trim() != $"http://localhost:{HttpPort}")
+                return false;
+
             string swk = Regex.Match(data, "Sec-WebSocket-Key: (.*)").Groups[1].Value.Trim() + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
             string swka = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(swk)));
 
@@ -460,29 +477,39 @@ namespace DS_Defender_VPN
                 "Sec-WebSocket-Accept: " + swka + "\r\n\r\n");
 
             stream.Write(swkaBytes, 0, swkaBytes.Length);
+            return true;
         }
 
-        private static JObject Decode(byte[] bytes)
+        // Takes the first frame off the bytes received and gives its message, empty but for a text frame; null while the frame is not all here.
+        private static JObject Decode(List<byte> bytes)
         {
+            if (bytes.Count < 2)
+                return null;
+
             bool fin = (bytes[0] & 0b10000000) != 0,
                 mask = (bytes[1] & 0b10000000) != 0; // must be true, "All messages from the client to the server have this bit set"
 
             int opcode = bytes[0] & 0b00001111, // expecting 1 - text message
-                msglen = bytes[1] - 128, // & 0111 1111
+                msglen = bytes[1] & 127, // & 0111 1111
                 offset = 2;
 
-            if (msglen == 126)
+            if (msglen == 126 && bytes.Count >= 4)
             {
                 msglen = BitConverter.ToUInt16(new byte[] { bytes[3], bytes[2] }, 0);
                 offset = 4;
             }
-            else if (msglen == 127)
+            else if (msglen == 127 && bytes.Count >= 10)
             {
                 msglen = (int)BitConverter.ToUInt64(new byte[] { bytes[9], bytes[8], bytes[7], bytes[6], bytes[5], bytes[4], bytes[3], bytes[2] }, 0);
                 offset = 10;
             }
 
-            if (msglen != 0 & mask)
+            int length = offset + (mask ? 4 : 0) + msglen;
+            if (bytes.Count < length)
+                return null;
+
+            var message = new JObject();
+            if (msglen != 0 & mask & opcode == 1)
             {
                 byte[] decoded = new byte[msglen];
                 byte[] masks = new byte[] { bytes[offset], bytes[offset + 1], bytes[offset + 2], bytes[offset + 3] };
@@ -491,10 +518,10 @@ namespace DS_Defender_VPN
                 for (int i = 0; i < msglen; ++i)
                     decoded[i] = (byte)(bytes[offset + i] ^ masks[i % 4]);
 
-                return JObject.Parse(Encoding.UTF8.GetString(decoded));
+                message = JObject.Parse(Encoding.UTF8.GetString(decoded));
             }
-            else
-                return null;
+            bytes.RemoveRange(0, length);
+            return message;
         }
         private static byte[] Encode(JObject message)
         {

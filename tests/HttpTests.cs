@@ -28,8 +28,8 @@ namespace DS_Defender_VPN
         public async Task MissingFileAndPostAreAnsweredWithJsonErrors()
         {
             var missing = await client.GetAsync("http://localhost:8000/html/missing.js");
-            Assert.Equal(HttpStatusCode.InternalServerError, missing.StatusCode);
-            Assert.Equal("{\"statusCode\": 500, \"message\": \"Internal Server Error\"}", await missing.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+            Assert.Equal("{\"statusCode\": 404, \"message\": \"Not Found\"}", await missing.Content.ReadAsStringAsync());
 
             var post = await client.PostAsync("http://localhost:8000/html/", new StringContent(""));
             Assert.Equal(HttpStatusCode.NotFound, post.StatusCode);

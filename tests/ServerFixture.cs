@@ -19,33 +19,38 @@ namespace DS_Defender_VPN
         public const string Key = "dGhlIHNhbXBsZSBub25jZQ==";
         public static readonly string Folder = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
         public readonly string HandshakeResponse;
-        readonly TcpClient client;
-        readonly NetworkStream stream;
+        TcpClient client;
+        NetworkStream stream;
 
         public ServerFixture()
         {
             // The service manager's stand-in keeps its services under TMPDIR: start from none.
             Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName);
             Server.Start();
+            HandshakeResponse = Open("http://localhost:8000");
+        }
 
-            for (int i = 0; client == null; ++i)
+        // Closes the connection there is and opens one as a page from this origin; gives the server's answer to the handshake.
+        public string Open(string origin)
+        {
+            client?.Close();
+            for (int i = 0; ; ++i)
             {
-                try { client = new TcpClient("127.0.0.1", 9013); }
+                try { client = new TcpClient("127.0.0.1", 9013); break; }
                 catch (SocketException) when (i < 50) { Thread.Sleep(100); }
             }
             stream = client.GetStream();
             stream.ReadTimeout = 10000;
 
-            var request = Encoding.UTF8.GetBytes($"GET / HTTP/1.1\r\nHost: localhost:9013\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: {Key}\r\nSec-WebSocket-Version: 13\r\n\r\n");
-            stream.Write(request, 0, request.Length);
+            Write(Encoding.UTF8.GetBytes($"GET / HTTP/1.1\r\nHost: localhost:9013\r\nOrigin: {origin}\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: {Key}\r\nSec-WebSocket-Version: 13\r\n\r\n"));
             var response = new StringBuilder();
-            while (!response.ToString().EndsWith("\r\n\r\n"))
-                response.Append((char)stream.ReadByte());
-            HandshakeResponse = response.ToString();
+            for (int b; !response.ToString().EndsWith("\r\n\r\n") && (b = stream.ReadByte()) >= 0;)
+                response.Append((char)b);
+            return response.ToString();
         }
 
-        // Sends one masked text frame, then gives the server time to read it alone.
-        public void Send(string json)
+        // One masked text frame.
+        public static byte[] Frame(string json)
         {
             var payload = Encoding.UTF8.GetBytes(json);
             var mask = new byte[] { 1, 2, 3, 4 };
@@ -61,9 +66,17 @@ namespace DS_Defender_VPN
             }
             frame.Write(mask, 0, 4);
             frame.Write(payload.Select((b, i) => (byte)(b ^ mask[i % 4])).ToArray(), 0, payload.Length);
-            stream.Write(frame.ToArray(), 0, (int)frame.Length);
+            return frame.ToArray();
+        }
+
+        // Sends one message, then gives the server time to act on it.
+        public void Send(string json)
+        {
+            Write(Frame(json));
             Thread.Sleep(200);
         }
+
+        public void Write(byte[] bytes) => stream.Write(bytes, 0, bytes.Length);
 
         // Reads the server's frames until one with this method (and match) comes, skipping the others.
         public JObject Receive(string method, Func<JObject, bool> match = null)
@@ -102,7 +115,7 @@ namespace DS_Defender_VPN
 
         public void Dispose()
         {
-            Server.Stop().Wait();
+            Server.Stop().Wait(5000);
             client.Close();
         }
     }

@@ -1,4 +1,5 @@
-using Newtonsoft.Json.Linq;
+using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace DS_Defender_VPN
@@ -25,11 +26,31 @@ namespace DS_Defender_VPN
         }
 
         [Fact]
-        public void MessageWithSixteenBitLengthIsRead()
+        public void MessageSplitOverReadsAndTwoMessagesInOneReadAreAnswered()
         {
-            server.Send("{\"method\":\"requestConnectionStatus\",\"args\":{\"padding\":\"" + new string('x', 200) + "\"}}");
+            var padded = ServerFixture.Frame("{\"method\":\"requestConnectionStatus\",\"args\":{\"padding\":\"" + new string('x', 200) + "\"}}");
+            server.Write(padded.Take(100).ToArray());
+            Thread.Sleep(200);
+            server.Write(padded.Skip(100).Concat(ServerFixture.Frame("{\"method\":\"requestConnectionStatus\"}")).ToArray());
 
-            Assert.Equal(0, (int)server.Receive("updateConnectionStatus")["args"]["status"]);
+            server.Receive("updateConnectionStatus");
+            server.Receive("updateConnectionStatus");
+        }
+
+        [Fact]
+        public void StopsWithNoPageThenTakesThePageBackButNoForeignOne()
+        {
+            Server.Stop().Wait();
+            Server.Start();
+            Assert.True(Server.Stop().Wait(5000));
+            Server.Start();
+
+            Assert.DoesNotContain(" 101 ", server.Open("http://example.com"));
+            server.Open("http://localhost:8000");
+            server.Write(new byte[] { 0x88, 0x82, 1, 2, 3, 4, 2, 235 }); // the page leaves: close frame, 1001
+            Assert.StartsWith("HTTP/1.1 101 ", server.Open("http://localhost:8000"));
+            server.Send("{\"method\":\"requestConnectionStatus\"}");
+            server.Receive("updateConnectionStatus");
         }
 
         [Fact]
