@@ -156,11 +156,11 @@ namespace DS_Defender_VPN
                 return false;
 
             byte[] buffer;
-            string mime;
+            string fileName;
 
             using (FileStream fileStream = File.Open(Directory.GetCurrentDirectory() + path, FileMode.Open))
             {
-                mime = fileStream.Name;
+                fileName = fileStream.Name;
                 buffer = new byte[fileStream.Length];
 
                 await fileStream.ReadAsync(buffer, 0, (int)fileStream.Length);
@@ -168,7 +168,7 @@ namespace DS_Defender_VPN
 
             var response = context.Response;
             response.StatusCode = (int)HttpStatusCode.OK;
-            response.ContentType = MimeTypesMap.GetMimeType(mime);
+            response.ContentType = MimeTypesMap.GetMimeType(fileName);
             response.ContentLength64 = buffer.Length;
             response.OutputStream.Write(buffer, 0, buffer.Length);
 
