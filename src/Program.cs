@@ -353,18 +353,18 @@ namespace DS_Defender_VPN
 
         private static string GetModel()
         {
-            string log = "";
+            string model = "";
             var query = new SelectQuery("Select * from Win32_ComputerSystem");
             using (var searcher = new ManagementObjectSearcher(query))
             {
                 foreach (ManagementObject mo in searcher.Get())
                 {
                     mo.Get();
-                    log = "" + mo["Manufacturer"]?.ToString() + " - " + mo["Model"]?.ToString() + "";
+                    model = mo["Manufacturer"]?.ToString() + " - " + mo["Model"]?.ToString();
                     break;
                 }
             }
-            return log;
+            return model;
         }
 
         private static void SendUpdateFreeQuota()
@@ -651,20 +651,20 @@ namespace DS_Defender_VPN
         {
             get
             {
-                string log = "unknown";
+                string uuid = "unknown";
                 try
                 {
-                    ManagementScope scope = new ManagementScope(@"\\" + "localhost" + @"\root\CIMV2");
+                    ManagementScope scope = new ManagementScope(@"\\localhost\root\CIMV2");
                     scope.Connect();
 
                     ObjectQuery query = new ObjectQuery("SELECT UUID FROM Win32_ComputerSystemProduct");
                     ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
 
                     foreach (ManagementObject wmi in searcher.Get())
-                        log = wmi["UUID"].ToString();
+                        uuid = wmi["UUID"].ToString();
                 }
                 catch { }
-                return log;
+                return uuid;
             }
         }
 
