@@ -614,12 +614,12 @@ namespace DS_Defender_VPN
         {
             lock (TunnelLock)
             {
-                bool b1 = (tunnel != null);
-                bool b2 = Service.Exists(TunnelConfigFilePath);
+                bool connected = tunnel != null;
+                bool serviceExists = Service.Exists(TunnelConfigFilePath);
 
-                if (b1 != b2 && webSocketStream != null)
+                if (connected != serviceExists && webSocketStream != null)
                 {
-                    if (b2)
+                    if (serviceExists)
                     {
                         tunnel = TunnelConfigFilePath;
                         SendConnectionStatus();
